@@ -1,0 +1,61 @@
+/*
+ * Runs the external mp4chaps.exe with -c -Q on one MP4 file and waits for it to finish. It first
+ * checks that both the file and the tool exist, and returns false with a Spanish message in errors
+ * if either is missing. Any standard output the tool produced is shown in a message box.
+ */
+namespace DaisyToMp3
+{
+    using System.Diagnostics;
+    using System.IO;
+    using System.Windows.Forms;
+
+    public static class Mp4Chaps
+    {
+        public static bool ConvertMp4ChaptersToQuickTimes(string mp4_file, out string errors)
+        {
+            string str = Path.Combine(Application.StartupPath, @"External\mp4chaps.exe");
+            string arguments = "-c -Q \"" + mp4_file + "\"";
+            string str3 = null;
+            string standardError = null;
+            // The MP4 file is checked before the tool, so when both are missing the file message
+            // is returned.
+            if (!File.Exists(mp4_file))
+            {
+                errors = "No existe el fichero para el que convertir los capítulos.";
+                return false;
+            }
+            if (!File.Exists(str))
+            {
+                errors = "No existe el ejecutable mp4chaps.exe.";
+                return false;
+            }
+            Process process = new Process();
+            ProcessStartInfo startInfo = process.StartInfo;
+            startInfo.FileName = str;
+            startInfo.Arguments = arguments;
+            startInfo.CreateNoWindow = true;
+            startInfo.RedirectStandardError = true;
+            startInfo.RedirectStandardOutput = true;
+            startInfo.UseShellExecute = false;
+            process.EnableRaisingEvents = true;
+            process.Start();
+            process.WaitForExit();
+
+            // Output is read only after the tool exits, and any text it printed appears in a
+            // blocking message box.
+            if (process.StandardOutput != null)
+            {
+                str3 = process.StandardOutput.ReadToEnd();
+            }
+            if (!string.IsNullOrEmpty(str3)) MessageBox.Show(str3);
+
+            if (!string.IsNullOrEmpty(standardError))
+            {
+                errors = standardError;
+                return false;
+            }
+            errors = null;
+            return true;
+        }
+    }
+}
