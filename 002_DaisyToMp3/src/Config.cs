@@ -100,9 +100,9 @@ namespace DaisyToMp3
             try {
                 config = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             } catch (Exception ) {}
-            // HasFile is false when no .config exists yet. If opening failed, config is null and
-            // this stays false.
-            InicioPorPrimeraVez = (config != null && !config.HasFile);
+            // True when no .config exists yet (Mono's HasFile is true even then, so the file itself
+            // is checked). If opening failed, config is null and this stays false.
+            InicioPorPrimeraVez = (config != null && !System.IO.File.Exists(config.FilePath));
             // A missing or empty key defaults the reminder to true. A value that is present but
             // not a boolean, e.g. "yes", fails TryParse and leaves the field at its default of
             // false.
