@@ -242,3 +242,16 @@ namespace DaisyToMp3
 
     }
 }
+
+namespace DaisyToMp3
+{
+    /// <summary>
+    /// Resultado de una conversión asíncrona de ffmpeg
+    /// </summary>
+    public class FfmpegAsyncResult : AsyncResult
+    {
+        public FfmpegAsyncResult(System.AsyncCallback callback, object state) : base(callback, state)
+        {
+        }
+    }
+}

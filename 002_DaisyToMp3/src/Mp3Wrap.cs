@@ -79,7 +79,7 @@ namespace DaisyToMp3
         {
 
             Exception wrap_error = null;
-            string wrap_application =Path.Combine(Application.StartupPath, @"external\mp3wrap.exe");
+            string wrap_application =Path.Combine(Application.StartupPath, @"External\mp3wrap.exe");
             Process wrap_proc = new Process();
             ProcessStartInfo wrap_info = wrap_proc.StartInfo;
             wrap_info.FileName = wrap_application;
@@ -221,5 +221,18 @@ namespace DaisyToMp3
         }
         #endregion
 
+    }
+}
+
+namespace DaisyToMp3
+{
+    /// <summary>
+    /// Resultado de una unión asíncrona de mp3wrap
+    /// </summary>
+    public class Mp3WrapAsyncResult : AsyncResult
+    {
+        public Mp3WrapAsyncResult(System.AsyncCallback callback, object state) : base(callback, state)
+        {
+        }
     }
 }
