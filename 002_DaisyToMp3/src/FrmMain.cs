@@ -1339,7 +1339,7 @@ namespace DaisyToMp3
                         t11.Genero = Id3Tag11.Generos.Other;
                         t11.Album = c.Libro.Titulo;
                         t11.Artista = c.Libro.Autor;
-                        t11.Titulo = pre + cap.Nombre;
+                        t11.Titulo = pre + " " + cap.Nombre;
                         t11.Comentario = "Capítulo " + cap.Num.ToString() + " de " + c.Libro.TotalCapitulos.ToString();
                         t11.Pista = cap.Num > 255 ? 0 : cap.Num;
                         if (c.Libro.FechaCreacion.HasValue) t11.Ano = c.Libro.FechaCreacion.Value.Year;
