@@ -499,11 +499,11 @@ namespace AutoUpdater
                 }
             }
 
-            if (File.Exists(program_path + "\\" + "update." + this.extension_fich_descarga))
+            if (File.Exists(program_path + "\\" + "Update." + this.extension_fich_descarga))
             {
                 try
                 {
-                    File.Delete(program_path + "\\" + "update." + this.extension_fich_descarga);
+                    File.Delete(program_path + "\\" + "Update." + this.extension_fich_descarga);
                 }
                 catch (Exception e)
                 {

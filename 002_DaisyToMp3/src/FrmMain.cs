@@ -102,7 +102,7 @@ namespace DaisyToMp3
                 Config.RecordarDonacion = !crecordarDonacion;
             }
             this.AjustaIdiomaInterfaz();
-            new System.Threading.Thread(new ParameterizedThreadStart(Updates.CheckUpdates)).Start(new object[] { false, this });
+            if (Config.buscarActualizaciones) new System.Threading.Thread(new ParameterizedThreadStart(Updates.CheckUpdates)).Start(new object[] { false, this });
             Updates.CompruebaYEjecutaActualizacionAutoactualizador();
         }
 
