@@ -1195,7 +1195,7 @@ namespace DaisyToMp3
                 string fichero = Path.Combine(c.Destino, c.IdentificadorLibro.ToString() + ".txt");
                 File.WriteAllText(fichero, capitulos);
                 c.FicherosCopiados.Add(fichero);
-                _bw.ReportProgress(100, new object[] { this.L("general", "MsgOK") + Environment.NewLine + "Añadiendo división de capítulos al audiolibro... " + Environment.NewLine });
+                _bw.ReportProgress(100, new object[] { this.L("general", "msgOK") + Environment.NewLine + "Añadiendo división de capítulos al audiolibro... " + Environment.NewLine });
                 Mp4Box bx = new Mp4Box();
                 bx.ProgressChanged += new Mp4Box.ProgressChangedEventHandler(this.bx_ProgressChanged);
                 bx.WorkingDirectory = c.Destino;
