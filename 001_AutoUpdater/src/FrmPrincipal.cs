@@ -507,7 +507,7 @@ namespace AutoUpdater
                 }
                 catch (Exception e)
                 {
-                    ficheros_erroneos += string.IsNullOrEmpty(ficheros_erroneos) ? ("update." + extension_fich_descarga) : (", update." + extension_fich_descarga);
+                    ficheros_erroneos += string.IsNullOrEmpty(ficheros_erroneos) ? ("Update." + extension_fich_descarga) : (", Update." + extension_fich_descarga);
                     error_ficheros = true;
                 }
             }
