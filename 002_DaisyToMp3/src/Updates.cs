@@ -139,7 +139,7 @@ namespace DaisyToMp3
                     }
 
 
-                    Process proc = Process.Start(Application.StartupPath + "\\autoupdater.exe", "-l" + Config.Idioma + " -n" + Application.ProductName + " -v" + Application.ProductVersion + " -p\"" + Application.StartupPath + "\" -x\"http://www.priverex.example/DaisyConverter.xml\" -i" + Process.GetCurrentProcess().Id.ToString());
+                    Process proc = Process.Start(Path.Combine(Application.StartupPath, "autoupdater.exe"), "-l" + Config.Idioma + " -n" + Application.ProductName + " -v" + Application.ProductVersion + " -p\"" + Application.StartupPath + "\" -x\"http://www.priverex.example/DaisyConverter.xml\" -i" + Process.GetCurrentProcess().Id.ToString());
                     Config.PidProcesoAutoupdater = proc.Id;
                     Config.SaveConfiguration();
                     Application.Exit();
