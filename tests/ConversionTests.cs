@@ -84,6 +84,8 @@ namespace DaisyToMp3.Tests
         public void M4bDesdeCarpetaUneLosCapitulosConSusTiempos()
         {
             Conversion c = Entorno.PreparaConversion(_frm, Conversion.DaisyTypes.Folder, Conversion.ConvertTypes.M4b, _destino, _libro);
+            // mp3wrap nombra cada fichero que une: así se sabe qué capítulo se está uniendo
+            Assert.Equal(2, c.Libro.GetCapituloPorFichero("cap2.mp3").Num);
             Entorno.Llama(_frm, "ConvertAM4b", c);
 
             Assert.Equal(new[] { "El libro de prueba.m4b" }, Directory.GetFiles(_destino).Select(Path.GetFileName).ToArray());

@@ -98,11 +98,11 @@ namespace DaisyToMp3
         /// <returns></returns>
         public Capitulo GetCapituloPorFichero(string fichero)
         {
-            // The match ignores case and the first hit wins, so with duplicate file names the
-            // earliest chapter is returned, and no match gives null. Every chapter needs a
-            // non-null FicheroMp3, since Equals is called on it.
+            // The file name is matched (FicheroMp3 holds a full path for folder books), ignoring
+            // case; the first hit wins, so with duplicate file names the earliest chapter is
+            // returned, and no match gives null. Every chapter needs a non-null FicheroMp3.
             Capitulo resultado = (from c in Capitulos
-                                  where c.FicheroMp3.Equals(fichero, StringComparison.InvariantCultureIgnoreCase)
+                                  where System.IO.Path.GetFileName(c.FicheroMp3).Equals(fichero, StringComparison.InvariantCultureIgnoreCase)
                                   select c).FirstOrDefault();
             return resultado;
         }
