@@ -15,7 +15,7 @@ PUERTO = int(sys.argv[2])
 
 
 class Manejador(BaseHTTPRequestHandler):
-    def do_GET(self, cuerpo=True):
+    def do_GET(self):
         nombre = os.path.basename(unquote(urlsplit(self.path).path))
         ruta = os.path.join(CARPETA, nombre)
         if not nombre or not os.path.isfile(ruta):
@@ -27,11 +27,7 @@ class Manejador(BaseHTTPRequestHandler):
         self.send_header("Content-Type", "application/octet-stream")
         self.send_header("Content-Length", str(len(datos)))
         self.end_headers()
-        if cuerpo:
-            self.wfile.write(datos)
-
-    def do_HEAD(self):
-        self.do_GET(cuerpo=False)
+        self.wfile.write(datos)
 
     def log_request(self, code="-", size="-"):
         sys.stderr.write("%s %s\n" % (self.requestline, code))
