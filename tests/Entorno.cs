@@ -8,6 +8,10 @@ using System.Windows.Forms;
 using System.Xml;
 using ICSharpCode.SharpZipLib.Zip;
 
+// Los formularios se crean en un solo hilo: libgdiplus de Mono falla (SIGSEGV) si dos clases de
+// prueba miden texto a la vez.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DaisyToMp3.Tests
 {
     /// <summary>
