@@ -34,18 +34,18 @@ namespace DaisyToMp3.Tests
                 zs.PutNextEntry(new ZipEntry("nuevo.txt"));
                 zs.Write(new byte[] { 65 }, 0, 1);
             }
-            string catalogo = Path.Combine(_dir, "DaisyConverter.xml");
-            File.WriteAllText(catalogo,
+            // El catálogo se lee de update.xml, donde lo deja la descarga.
+            File.WriteAllText(Path.Combine(_dir, "update.xml"),
                 "<catalog><current><version>2.1.0</version><author>Priverex</author>" +
+                "<comments>Novedades.</comments><priority>alta</priority>" +
                 "<download url=\"" + new Uri(zip) + "\" />" +
                 "<operations><unzip>Update.zip</unzip></operations>" +
                 "<miniupdate version=\"" + miniupdate + "\" url=\"" + new Uri(zip) + "\" />" +
                 "<minioperations><delete>viejo.txt</delete></minioperations>" +
                 "</current></catalog>");
-            File.WriteAllText(Path.Combine(_dir, "update.xml"), "");
             File.WriteAllText(Path.Combine(_dir, "viejo.txt"), "");
             File.Copy(zip, Path.Combine(_dir, "Update.zip"));
-            return new FrmPrincipal("2.0.0", "DaisyConverter", _dir, 0, catalogo, null);
+            return new FrmPrincipal("2.0.0", "DaisyConverter", _dir, 0, "http://localhost/DaisyConverter.xml", null);
         }
 
         [Fact]
@@ -53,7 +53,9 @@ namespace DaisyToMp3.Tests
         {
             FrmPrincipal frm = Actualizador("1.0.0");
             Entorno.Llama(frm, "ProcessXmlCatalog");
-            Assert.Contains("2.1.0", ((RichTextBox)Entorno.Lee(frm, "TxtUPdate")).Text);
+            string detalles = ((RichTextBox)Entorno.Lee(frm, "TxtUPdate")).Text;
+            Assert.Contains("2.1.0", detalles);
+            Assert.Contains("Novedades.\n", detalles);
             Assert.Equal(false, Entorno.Lee(frm, "miniupdate"));
 
             Entorno.Pon(frm, "extension_fich_descarga", "zip");

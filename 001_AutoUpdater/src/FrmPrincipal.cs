@@ -289,7 +289,7 @@ namespace AutoUpdater
 
             try
             {
-                xmldoc.Load(this.xml_file);
+                xmldoc.Load(program_path + "\\update.xml");
             }
             catch (Exception e)
             {
@@ -421,7 +421,7 @@ namespace AutoUpdater
                 node = actual.SelectSingleNode("//comments");
 
             str = node == null ? L("msgSinComentarios") : node.InnerText;
-            sb.Append(string.Format(L("msgComentariosParaVersion"), str) + (str.EndsWith(Environment.NewLine) ? Environment.NewLine : ""));
+            sb.Append(string.Format(L("msgComentariosParaVersion"), str) + (str.EndsWith(Environment.NewLine) ? "" : Environment.NewLine));
             
             node = actual.SelectSingleNode("//priority");
             str = node == null ? "desconocida" : node.InnerText;
