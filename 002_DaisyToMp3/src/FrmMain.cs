@@ -803,7 +803,7 @@ namespace DaisyToMp3
                             br = false;
                             break;
                         case ZipNCCResults.MultipleNCC:
-                            MessageBox.Show(this.L(""), this.L("general", "msgError"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show(this.L("msgErrorVariosNcc"), this.L("general", "msgError"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                             br = false;
                             break;
                         case ZipNCCResults.Error:
