@@ -101,6 +101,16 @@ namespace DaisyToMp3.Tests
         }
 
         [Fact]
+        public void FfmpegAvisaDelAvanceDeLaConversion()
+        {
+            Ffmpeg f = new Ffmpeg();
+            int ultimo = 0;
+            f.ConvertProgressChanged += p => ultimo = p;
+            f.ConvertFile(Path.Combine(_libro, "cap3.mp3"), Path.Combine(_destino, "cap3.mp4"));
+            Assert.InRange(ultimo, 50, 100);
+        }
+
+        [Fact]
         public void CancelarDuranteLaExtraccionBorraLoEscritoYLanzaCancelException()
         {
             string zip = Entorno.CreaZip(Path.Combine(_dir, "libro.zip"), Path.Combine(_dir, "fuente"));
