@@ -177,17 +177,18 @@ namespace AutoUpdater
         //Compara la version actual del programa con la disponible en el XML. True si el XML contiene una versión más reciente
         private bool CompareVersions(string current, string FromXml)
         {   
-            string current_v = current.Replace(".","");
-            string xml_v = FromXml.Replace(".", "");
+            //se comparan parte a parte como números (2.10 es más reciente que 2.9); la parte que falta vale 0
+            string[] current_v = current.Split('.');
+            string[] xml_v = FromXml.Split('.');
 
-            if (current_v.Length < xml_v.Length)
-                while (current_v.Length < xml_v.Length)
-                    current_v += "0";
-            else if (xml_v.Length < current_v.Length)
-                while (xml_v.Length < current_v.Length)
-                    xml_v += "0";
-
-            return (int.Parse(xml_v) > int.Parse(current_v));
+            for (int i = 0; i < Math.Max(current_v.Length, xml_v.Length); i++)
+            {
+                int c = i < current_v.Length ? int.Parse(current_v[i]) : 0;
+                int x = i < xml_v.Length ? int.Parse(xml_v[i]) : 0;
+                if (x != c)
+                    return (x > c);
+            }
+            return false;
         }
 
 
@@ -208,7 +209,7 @@ namespace AutoUpdater
                 puro = (bytes/1024);
                 resto = (bytes % 1024);
                 resto = (10 * resto)/1024;
-                return puro.ToString() + "," + (resto > 0 ? resto.ToString() : "") + " KB";
+                return puro.ToString() + "," + resto.ToString() + " KB";
             }
 
             //si llega aquí son megas
@@ -379,6 +380,7 @@ namespace AutoUpdater
                 wr.Proxy = GetProxy();
                 WebResponse resp = wr.GetResponse();
                 this.tamano_descarga = GetLength((Int64)resp.ContentLength);
+                resp.Close();
                 this.url_descarga = node.Attributes["url"].Value;
             }
             catch (Exception ex)
@@ -476,6 +478,15 @@ namespace AutoUpdater
 
             this.u_state = UpdateState.DownloadingUpdate;
             intervalo_descarga = new System.TimeSpan(System.DateTime.Now.Ticks);
+        }
+
+
+
+        //Ruta completa de un fichero que nombra el catálogo; null si queda fuera de la carpeta del programa
+        private string RutaEnPrograma(string fichero)
+        {
+            string ruta = Path.GetFullPath(program_path + "\\" + fichero);
+            return ruta.StartsWith(Path.GetFullPath(program_path + "\\"), StringComparison.OrdinalIgnoreCase) ? ruta : null;
         }
 
 
@@ -600,7 +611,7 @@ namespace AutoUpdater
                         {
                             //ejecutamos un programa
                             //Comprobamos si está el fichero
-                            if (!File.Exists(program_path + "\\" + n.InnerText))
+                            if (!File.Exists(RutaEnPrograma(n.InnerText)))
                             {
                                 this.u_state = UpdateState.Error;
                                 MessageBox.Show(L("msgErrorNoExisteEjecutable"), L("general", "msgError"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
@@ -613,7 +624,7 @@ namespace AutoUpdater
                             try
                             {
                                 TxtUPdate.AppendText(string.Format(L("msgEjecutando"), n.InnerText) + Environment.NewLine);
-                                proceso = Process.Start(program_path + "\\" + n.InnerText);
+                                proceso = Process.Start(RutaEnPrograma(n.InnerText));
                             }
                             catch (Exception e)
                             {
@@ -663,8 +674,9 @@ namespace AutoUpdater
                             string val = n.Attributes["checkIfExists"] != null ? n.Attributes["checkIfExists"].Value : null;
                             if (string.IsNullOrEmpty(val) || val == "true")
                             {
-                                if (!File.Exists(program_path + "\\" + n.InnerText))
+                                if (!File.Exists(RutaEnPrograma(n.InnerText)))
                                 {
+                                    this.u_state = UpdateState.Error;
                                     MessageBox.Show(string.Format(L("msgErrorFicheroNoEncontrado"), n.InnerText), L("general", "msgError"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                     return;
                                 }
@@ -672,11 +684,12 @@ namespace AutoUpdater
 
                             try
                             {
-                                if (File.Exists(program_path + "\\" + n.InnerText))
-                                    File.Delete(program_path + "\\" + n.InnerText);                                
+                                if (File.Exists(RutaEnPrograma(n.InnerText)))
+                                    File.Delete(RutaEnPrograma(n.InnerText));                                
                             }
                             catch (Exception e)
                             {
+                                this.u_state = UpdateState.Error;
                                 MessageBox.Show(string.Format(L("msgErrorEliminar"), n.InnerText, e.Message), L("general", "msgError"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                                 return;
                             }
@@ -690,7 +703,7 @@ namespace AutoUpdater
 
                             //Descomprimimos un fichero
                             //Comprobamos si está el fichero
-                            if (!File.Exists(program_path + "\\" + n.InnerText))
+                            if (!File.Exists(RutaEnPrograma(n.InnerText)))
                             {
                                 this.u_state = UpdateState.Error;
                                 MessageBox.Show(string.Format(L("msgErrorNoFicheroDescomprimir"), n.InnerText), L("general", "msgError"), MessageBoxButtons.OK, MessageBoxIcon.Hand);
@@ -702,7 +715,7 @@ namespace AutoUpdater
                             FastZip fz = new FastZip();                    
                             try
                             {
-                                fz.ExtractZip(program_path + "\\" + n.InnerText, program_path, null);
+                                fz.ExtractZip(RutaEnPrograma(n.InnerText), program_path, null);
                             }
                             catch (Exception e)
                             {
@@ -748,8 +761,12 @@ namespace AutoUpdater
                 if (this.InvokeRequired) // no llamás?
                 {
                     this.Invoke(new AsyncCompletedEventHandler(wc_DownloadFileCompleted), new object[] { sender, e }); // hago la llamada!
+                    return;
                 }
                 u_state = UpdateState.Error;
+                MessageBox.Show(string.Format(L("msgErrorDescargarActualizacionConEx"), e.Error.Message), L("general", "msgError"), MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                this.Close();
+                return;
             }
 
 
@@ -803,6 +820,11 @@ namespace AutoUpdater
             {
                 //Realizar cambios sobre los procesos elegidos
                 PerformXmlOperations();
+                if (u_state != UpdateState.PerformingOperations) //una operación falló (y ya lo ha dicho): no hay mensaje de éxito
+                {
+                    this.Close();
+                    return;
+                }
                 u_state = UpdateState.Finished;
 
 
@@ -905,7 +927,7 @@ namespace AutoUpdater
             }
             else if (u_state == UpdateState.PerformingOperations)
             {
-                MessageBox.Show(L("msgImposibleCancelar"), L("general", "msgAviso"), MessageBoxButtons.OK, (MessageBoxIcon)((int)MessageBoxIcon.Warning + (int)MessageBoxIcon.Information));
+                MessageBox.Show(L("msgImposibleCancelar"), L("general", "msgAviso"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 e.Cancel = true;
             }
         }
