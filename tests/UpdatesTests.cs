@@ -51,5 +51,19 @@ namespace DaisyToMp3.Tests
             Assert.Equal("GET http://www.priverex.example/DaisyConverter.xml HTTP/1.1", peticion);
             Assert.Empty(Directory.GetFiles(Application.StartupPath, "????????-????-????-????-????????????.xml"));
         }
+
+        [Fact]
+        public void LasVersionesSeComparanParteAParteEnLosDosProgramas()
+        {
+            AutoUpdater.FrmPrincipal actualizador = new AutoUpdater.FrmPrincipal("2.0.0", "DaisyConverter", Path.GetTempPath(), 0, null, null);
+            foreach (object comparador in new object[] { typeof(Updates), actualizador })
+            {
+                Assert.Equal(true, Entorno.Llama(comparador, "CompareVersions", "2.0.0", "10.0.0"));
+                Assert.Equal(true, Entorno.Llama(comparador, "CompareVersions", "2.9.0", "2.10.0"));
+                Assert.Equal(false, Entorno.Llama(comparador, "CompareVersions", "2.10.0", "2.9.0"));
+                Assert.Equal(false, Entorno.Llama(comparador, "CompareVersions", "2.0.0", "2.0"));
+            }
+            actualizador.Dispose();
+        }
     }
 }

@@ -39,21 +39,17 @@ namespace DaisyToMp3
         }
         private static bool CompareVersions(string current, string FromXml)
         {
-            string actual = current.Replace(".", "");
-            string xml = FromXml.Replace(".", "");
-            if (actual.Length < xml.Length)
+            //Se comparan parte a parte como números (2.10 es más reciente que 2.9); la parte que falta vale 0
+            string[] actual = current.Split('.');
+            string[] xml = FromXml.Split('.');
+            for (int i = 0; i < Math.Max(actual.Length, xml.Length); i++)
             {
-                while (actual.Length < xml.Length)
-                    actual += "0";
+                int v_actual = i < actual.Length ? int.Parse(actual[i]) : 0;
+                int v_xml = i < xml.Length ? int.Parse(xml[i]) : 0;
+                if (v_xml != v_actual)
+                    return (v_xml > v_actual);
             }
-            else if (xml.Length < actual.Length)
-            {
-                while (xml.Length < actual.Length)
-                    xml += "0";
-            }
-            int v_actual = int.Parse(actual);
-            int v_xml = int.Parse(xml);
-            return (v_xml > v_actual);
+            return false;
         }
         public static void CheckUpdates(Form frmOwner)
         {
