@@ -134,14 +134,32 @@ namespace DaisyToMp3.Tests
         }
 
         [Fact]
-        public void ElZipDebeTenerUnSoloNccDentroDeUnaCarpeta()
+        public void ElZipDebeTenerUnSoloNccEnLaRaizOEnUnaCarpeta()
         {
             object[] args = { Entorno.CreaZip(Path.Combine(_dir, "libro.zip"), Path.Combine(_dir, "fuente")), null };
             Assert.Equal(FrmMain.ZipNCCResults.OK, Entorno.Llama(_frm, "GetNccFileFromZip", args));
             Assert.Equal("libro/ncc.html", args[1]);
-            Assert.Equal(FrmMain.ZipNCCResults.NotFound, Entorno.Llama(_frm, "GetNccFileFromZip", Entorno.CreaZip(Path.Combine(_dir, "plano.zip"), _libro), null));
+            args = new object[] { Entorno.CreaZip(Path.Combine(_dir, "plano.zip"), _libro), null };
+            Assert.Equal(FrmMain.ZipNCCResults.OK, Entorno.Llama(_frm, "GetNccFileFromZip", args));
+            Assert.Equal("ncc.html", args[1]);
+            Assert.Equal(FrmMain.ZipNCCResults.NotFound, Entorno.Llama(_frm, "GetNccFileFromZip", Entorno.CreaZip(Path.Combine(_dir, "vacio.zip"), _destino), null));
             Entorno.CreaLibro(Path.Combine(_dir, "fuente", "otro"), "ID-3");
             Assert.Equal(FrmMain.ZipNCCResults.MultipleNCC, Entorno.Llama(_frm, "GetNccFileFromZip", Entorno.CreaZip(Path.Combine(_dir, "dos.zip"), Path.Combine(_dir, "fuente")), null));
+        }
+
+        [Fact]
+        public void ZipSinComprimirConElLibroEnLaRaizSeConvierteAMp3YAM4b()
+        {
+            string zip = Entorno.CreaZip(Path.Combine(_dir, "guardado.zip"), _libro, true);
+            Conversion c = Entorno.PreparaConversion(_frm, Conversion.DaisyTypes.Zip, Conversion.ConvertTypes.Mp3, _destino, zip);
+            Assert.Equal(3, c.Libro.TotalCapitulos);
+            Entorno.Llama(_frm, "ConvertAMp3OMp4", c);
+            Assert.Equal(3, Directory.GetFiles(_destino, "*.mp3").Length);
+
+            string m4b = Path.Combine(_dir, "m4b");
+            Directory.CreateDirectory(m4b);
+            Entorno.Llama(_frm, "ConvertAM4b", Entorno.PreparaConversion(_frm, Conversion.DaisyTypes.Zip, Conversion.ConvertTypes.M4b, m4b, zip));
+            Assert.True(File.Exists(Path.Combine(m4b, "El libro de prueba.m4b")));
         }
     }
 }

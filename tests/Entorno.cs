@@ -121,11 +121,23 @@ namespace DaisyToMp3.Tests
         }
 
         /// <summary>
-        /// Mete en un zip lo que hay dentro de la carpeta raíz, con sus subcarpetas
+        /// Mete en un zip lo que hay dentro de la carpeta raíz, con sus subcarpetas; sinComprimir
+        /// guarda las entradas tal cual (Stored), como suelen ir los mp3
         /// </summary>
-        public static string CreaZip(string zip, string raiz)
+        public static string CreaZip(string zip, string raiz, bool sinComprimir = false)
         {
-            new FastZip().CreateZip(zip, raiz, true, null);
+            if (!sinComprimir)
+            {
+                new FastZip().CreateZip(zip, raiz, true, null);
+                return zip;
+            }
+            using (ZipFile zf = ZipFile.Create(zip))
+            {
+                zf.BeginUpdate();
+                foreach (string f in Directory.GetFiles(raiz, "*", SearchOption.AllDirectories))
+                    zf.Add(new StaticDiskDataSource(f), f.Substring(raiz.Length + 1), CompressionMethod.Stored);
+                zf.CommitUpdate();
+            }
             return zip;
         }
 

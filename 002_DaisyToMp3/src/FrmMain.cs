@@ -439,7 +439,7 @@ namespace DaisyToMp3
                 return ZipNCCResults.Error;
             }
             foreach (ZipEntry entrada in zf) {
-                if (entrada.Name.Contains("/")) {
+                if (entrada.Name.Contains("/") || entrada.Name == "ncc.html") { //la raíz del zip es la carpeta ""
                     string dir = entrada.Name.Substring(0, entrada.Name.IndexOf("/") + 1);
                     if (!dirs.Contains(dir)) dirs.Add(dir);
                 }
@@ -489,7 +489,7 @@ namespace DaisyToMp3
             if (index == -1) return null;
             ze = zf[index];
             string buff;
-            using (ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream zipstream = (ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream)zf.GetInputStream(ze)) {
+            using (Stream zipstream = zf.GetInputStream(ze)) { //una entrada guardada sin comprimir no da un InflaterInputStream
                 byte[] data = new byte[ze.Size];
                 ReadWholeArray(zipstream, data);
                 buff = enc.GetString(data);
@@ -846,7 +846,7 @@ namespace DaisyToMp3
                 pathNcc = Path.GetDirectoryName(ncc);
             }
             if (datosConversion.DaisyType == Conversion.DaisyTypes.Zip) { //Si los ficheros DAISY son un fichero Zip
-                texto = GetFileTextFromZip(new ZipFile(ficheroZip), ncc_path_zip);
+                using (ZipFile zfNcc = new ZipFile(ficheroZip)) texto = GetFileTextFromZip(zfNcc, ncc_path_zip);
             } else { //Si por el contrario, la entrada es una carpeta:
                 texto = File.ReadAllText(ncc, Encoding.GetEncoding(1252));
             }
@@ -1054,7 +1054,7 @@ namespace DaisyToMp3
                         nombre = GetRutaEnCarpeta(c.Destino, c1.FicheroMp3);
                         _bw.ReportProgress(totalActual, new object[] { string.Format(L("msgExtrayendoCapitulo"), c1.Nombre, c1.Num.ToString(), c.Libro.TotalCapitulos.ToString()) });
                         byte[] buffer = new byte[1024]; //leeremos en bloques de 1kb, así sólo usaremos 1kb de memoria
-                        ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream zipstream = (ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream)zf.GetInputStream(zf.FindEntry(dc.RutaEnZip + c1.FicheroMp3, true));
+                        using (Stream zipstream = zf.GetInputStream(zf.FindEntry(dc.RutaEnZip + c1.FicheroMp3, true))) //guardado o comprimido
                         using (FileStream fs = File.Create(nombre)) {
                             int len;
                             while (!_cancelado && (len = zipstream.Read(buffer, 0, buffer.Length)) > 0) {
@@ -1080,6 +1080,7 @@ namespace DaisyToMp3
                         mp3s.Add("\"" + c1.FicheroMp3 + "\"");
                         totalActual = (int)(fraccionTotal * c1.Num);
                     }
+                    zf.Close();
                 } else {
                     foreach (Capitulo c2 in dc.Capitulos) {
                         Capitulo cap = c2;
@@ -1298,7 +1299,7 @@ namespace DaisyToMp3
                     if (c.DaisyType == Conversion.DaisyTypes.Zip) {
                         _bw.ReportProgress(totalActual, new object[] { string.Format(L("msgExtrayendoCapDeZip"), cap.Nombre, cap.Num.ToString(), c.Libro.TotalCapitulos.ToString()) });
                         byte[] buffer = new byte[1024]; //leeremos en bloques de 1kb, así sólo usaremos 1kb de memoria
-                        ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream zipstream = (ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream)zf.GetInputStream(zf.FindEntry(dc.RutaEnZip + cap.FicheroMp3, true));
+                        using (Stream zipstream = zf.GetInputStream(zf.FindEntry(dc.RutaEnZip + cap.FicheroMp3, true))) //guardado o comprimido
                         using (FileStream fs = File.Create(final + ".mp3")) {
                             int len;
                             while (!_cancelado && (len = zipstream.Read(buffer, 0, buffer.Length)) > 0) {
@@ -1412,6 +1413,7 @@ namespace DaisyToMp3
                     }
                     totalActual = (int)(fraccionTotal * cap.Num);
                 }
+                if (zf != null) zf.Close();
             }
         }
 
