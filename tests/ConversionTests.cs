@@ -161,5 +161,13 @@ namespace DaisyToMp3.Tests
             Entorno.Llama(_frm, "ConvertAM4b", Entorno.PreparaConversion(_frm, Conversion.DaisyTypes.Zip, Conversion.ConvertTypes.M4b, m4b, zip));
             Assert.True(File.Exists(Path.Combine(m4b, "El libro de prueba.m4b")));
         }
+
+        [Fact]
+        public void UnEncabezadoSinAudioNoDaCapituloYLosDemasSiguen()
+        {
+            File.WriteAllText(Path.Combine(_libro, "cap2.smil"), "<smil><body><seq dur=\"3.000s\"><par><text src=\"ncc.html#h2\" id=\"t2\"/></par></seq></body></smil>");
+            Conversion c = Entorno.PreparaConversion(_frm, Conversion.DaisyTypes.Folder, Conversion.ConvertTypes.Mp3, _destino, _libro);
+            Assert.Equal(new[] { "Capítulo 1", "Capítulo 3" }, c.Libro.GetTodosCapitulos().Select(x => x.Nombre).ToArray());
+        }
     }
 }

@@ -967,7 +967,7 @@ namespace DaisyToMp3
                             cap.Nombre = nodoA.InnerText.Trim();
                             //Aquí borramos el primer elemento de la lista de capítulos de cada disco
                             //pero sólo del segundo disco en (en todos los siguientes, ya que suele ser el mismo)
-                            if (datosConversion.Libro.Discos.Count > 1 && dc.Capitulos.Count == 0 && dc.NumDisco > 1 && datosConversion.Libro.Discos[0].Capitulos[0].Nombre.Trim().Equals(cap.Nombre.Trim(), StringComparison.InvariantCultureIgnoreCase)) {
+                            if (datosConversion.Libro.Discos.Count > 1 && dc.Capitulos.Count == 0 && dc.NumDisco > 1 && datosConversion.Libro.Discos[0].Capitulos.Count > 0 && datosConversion.Libro.Discos[0].Capitulos[0].Nombre.Trim().Equals(cap.Nombre.Trim(), StringComparison.InvariantCultureIgnoreCase)) {
                                 continue;
                             }
                             cap.FicheroMp3 = datosConversion.DaisyType == Conversion.DaisyTypes.Zip ? aux : Path.Combine(dc.Origen, aux);
@@ -990,7 +990,7 @@ namespace DaisyToMp3
                             }
                             dc.Capitulos.Add(cap);
                         }
-                    } while (!capituloEncontrado);
+                    } while (!capituloEncontrado && posicion > 0); //sin más audios en el smil, el encabezado no da capítulo
                 }
             }
             if (zf != null) zf.Close();
