@@ -169,5 +169,32 @@ namespace DaisyToMp3.Tests
             Conversion c = Entorno.PreparaConversion(_frm, Conversion.DaisyTypes.Folder, Conversion.ConvertTypes.Mp3, _destino, _libro);
             Assert.Equal(new[] { "Capítulo 1", "Capítulo 3" }, c.Libro.GetTodosCapitulos().Select(x => x.Nombre).ToArray());
         }
+
+        [Fact]
+        public void M4bSinMp3WrapTerminaConSuError()
+        {
+            string mp3wrap = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "External", "mp3wrap.exe");
+            Conversion c = Entorno.PreparaConversion(_frm, Conversion.DaisyTypes.Folder, Conversion.ConvertTypes.M4b, _destino, _libro);
+            File.Move(mp3wrap, mp3wrap + ".no");
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => Entorno.Llama(_frm, "ConvertAM4b", c));
+            }
+            finally
+            {
+                File.Move(mp3wrap + ".no", mp3wrap);
+            }
+        }
+
+        [Fact]
+        public void Mp4tagsYMp4chapsDevuelvenElErrorDeLaHerramienta()
+        {
+            string error;
+            string noEsMp4 = Path.Combine(_libro, "ncc.html");
+            Assert.False(Id3Tag2.SetMp4Tag(noEsMp4, new Id3Tag2 { songTitle = "Título" }, out error));
+            Assert.Contains("mp4tags.exe", error);
+            Assert.False(Mp4Chaps.ConvertMp4ChaptersToQuickTimes(noEsMp4, out error));
+            Assert.Contains("mp4chaps.exe", error);
+        }
     }
 }

@@ -3,8 +3,8 @@
  * from the External folder next to the application. SetMp4Tag turns each set property into one
  * command-line option and quotes text values with Quote, while RemoveTags strips the same set of
  * options in a single call. Both run the tool synchronously, wait for it to exit and show any
- * standard output in a message box. Every property starts unset, which leaves the matching option
- * out of the command.
+ * standard output in a message box; text on standard error is returned in errors as a failure.
+ * Every property starts unset, which leaves the matching option out of the command.
  */
 using System;
 using System.Collections.Generic;
@@ -240,13 +240,16 @@ namespace DaisyToMp3
             start.UseShellExecute = false;
             p.EnableRaisingEvents = true;
             p.Start();
-            // Blocks until mp4tags exits; standard output is read only after that.
-            p.WaitForExit();
-            
+            // Standard error is read on another thread while standard output is read here, and
+            // only then does it wait for mp4tags to exit, so a full pipe cannot block the tool.
+            System.Threading.Tasks.Task<String> leeErrores = p.StandardError.ReadToEndAsync();
             if (p.StandardOutput != null)
             {
                 stdout = p.StandardOutput.ReadToEnd();
             }
+            p.WaitForExit();
+            stderr = leeErrores.Result;
+            p.Close();
             // Any output from the tool is shown in a message box, which blocks the calling thread
             // until it is dismissed.
             if (!String.IsNullOrEmpty(stdout))
@@ -299,12 +302,14 @@ namespace DaisyToMp3
             start.UseShellExecute = false;
             p.EnableRaisingEvents = true;
             p.Start();
-            p.WaitForExit();
-
+            System.Threading.Tasks.Task<String> leeErrores = p.StandardError.ReadToEndAsync();
             if (p.StandardOutput != null)
             {
                 stdout = p.StandardOutput.ReadToEnd();
             }
+            p.WaitForExit();
+            stderr = leeErrores.Result;
+            p.Close();
             if (!String.IsNullOrEmpty(stdout))
                 MessageBox.Show(stdout);
 

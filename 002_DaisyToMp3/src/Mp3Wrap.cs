@@ -98,7 +98,20 @@ namespace DaisyToMp3
             wrap_proc.EnableRaisingEvents = true;
             wrap_proc.OutputDataReceived += new DataReceivedEventHandler(p_OutputDataReceived);
             wrap_proc.ErrorDataReceived += new DataReceivedEventHandler(p_ErrorDataReceived);
-            wrap_proc.Start();
+            try
+            {
+                wrap_proc.Start();
+            }
+            catch (Exception ex)
+            {
+                // Without the tool, or if it cannot start, the job ends with that error: through
+                // the result object on the asynchronous path, thrown on the synchronous one.
+                Completed = true;
+                this.Error = ex;
+                if (rs == null) throw;
+                rs.SetAsCompleted(ex, false);
+                return;
+            }
             // The asynchronous reads start after Start. The handlers then run on pool threads
             // while this thread blocks in WaitForExit.
             wrap_proc.BeginErrorReadLine();
@@ -164,6 +177,7 @@ namespace DaisyToMp3
                 // Progress is reported only when the value differs from Percentaje.
                 if (this.Percentaje != percentaje)
                 {
+                    this.Percentaje = percentaje;
                     if (this.WrapProgressChanged != null) this.WrapProgressChanged(percentaje);
                 }
             }

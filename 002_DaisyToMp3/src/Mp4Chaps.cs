@@ -1,7 +1,8 @@
 /*
  * Runs the external mp4chaps.exe with -c -Q on one MP4 file and waits for it to finish. It first
  * checks that both the file and the tool exist, and returns false with a Spanish message in errors
- * if either is missing. Any standard output the tool produced is shown in a message box.
+ * if either is missing. Any standard output the tool produced is shown in a message box; what it
+ * wrote to standard error, or a nonzero exit code, is returned in errors as a failure.
  */
 namespace DaisyToMp3
 {
@@ -39,14 +40,18 @@ namespace DaisyToMp3
             startInfo.UseShellExecute = false;
             process.EnableRaisingEvents = true;
             process.Start();
-            process.WaitForExit();
-
-            // Output is read only after the tool exits, and any text it printed appears in a
-            // blocking message box.
+            // Standard error is read on another thread while standard output is read here, before
+            // waiting for the tool to exit, so a full pipe cannot block it. Any text it printed
+            // appears in a blocking message box.
+            System.Threading.Tasks.Task<string> leeErrores = process.StandardError.ReadToEndAsync();
             if (process.StandardOutput != null)
             {
                 str3 = process.StandardOutput.ReadToEnd();
             }
+            process.WaitForExit();
+            standardError = leeErrores.Result;
+            if (process.ExitCode != 0 && string.IsNullOrEmpty(standardError)) standardError = "mp4chaps.exe terminó con el código " + process.ExitCode + ".";
+            process.Close();
             if (!string.IsNullOrEmpty(str3)) MessageBox.Show(str3);
 
             if (!string.IsNullOrEmpty(standardError))
