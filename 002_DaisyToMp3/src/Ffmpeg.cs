@@ -153,9 +153,10 @@ namespace DaisyToMp3
 
                 float f_total_en_segs;
                 f_total_en_segs = fhoras + fminutos + fsegundos;
-                // The digits after the dot become a fraction of their own length: 45 gives 45 /
-                // 10^2 = 0.45, so the example totals 3600 + 120 + 3 + 0.45 = 3723.45 seconds.
-                f_total_en_segs = f_total_en_segs + (imilsegundos / (float)Math.Pow(10, imilsegundos.ToString().Length));
+                // The digits after the dot become a fraction of their own length, leading zeros
+                // included: 45 gives 45 / 10^2 = 0.45 and 05 gives 0.05, so the example totals
+                // 3600 + 120 + 3 + 0.45 = 3723.45 seconds.
+                f_total_en_segs = f_total_en_segs + (imilsegundos / (float)Math.Pow(10, time.Substring(9).Length));
                 _duration_in_segs = f_total_en_segs;
 
 

@@ -750,7 +750,7 @@ namespace DaisyToMp3
             datosConversion.Destino = destino;
             BtnIniciar.Text = L("msgBtnCancelar");
             BtnIniciar.Tag = "cancelar";
-            BtnIniciar.AccessibleDescription = BtnIniciar.AccessibleName = L("");
+            BtnIniciar.AccessibleDescription = BtnIniciar.AccessibleName = L("msgAcBtnCancelar");
             BtnSalir.Enabled = false;
             TxtInfo.Focus();
             ChkShutdown.Visible = true;

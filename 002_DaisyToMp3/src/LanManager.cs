@@ -86,6 +86,9 @@ namespace DaisyToMp3
                 else
                 {
                     _defaultLanName = value;
+                    // A main language already loaded without it is parsed again, with this
+                    // fallback, by the next GetText.
+                    _loaded = false;
                 }
             }
         }
@@ -115,7 +118,7 @@ namespace DaisyToMp3
             String langDef = CResources.GetResource("XmlResources", "lan_" + lanName + ".xml");
             String defaultLangDef = null;
             // The fallback is parsed only when it names a different language; otherwise
-            // _defaultNode keeps whatever it already held.
+            // _defaultNode is cleared, so no earlier default answers for it.
             if (!String.IsNullOrEmpty(defaultLanName) && !lanName.Equals(defaultLanName, StringComparison.InvariantCultureIgnoreCase))
                 defaultLangDef = CResources.GetResource("XmlResources", "lan_" + defaultLanName + ".xml");
                 
@@ -127,6 +130,7 @@ namespace DaisyToMp3
             xmlDoc.LoadXml(langDef);
             // GetText evaluates its lookup paths relative to this root language element.
             _node = xmlDoc.SelectSingleNode("language");
+            _defaultNode = null;
 
             if (!String.IsNullOrEmpty(defaultLangDef))
             {

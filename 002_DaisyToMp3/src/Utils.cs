@@ -53,7 +53,7 @@ namespace DaisyToMp3
             {
                 int curpos = tbx.SelectionStart;
                 int seleccionado = tbx.SelectionLength;
-                bool atFinal = (curpos + 1 == tbx.TextLength);
+                bool atFinal = (curpos + 1 >= tbx.TextLength);
                 tbx.Text += text;
                 if (seleccionado > 1)
                 {
@@ -76,7 +76,7 @@ namespace DaisyToMp3
 
                 int curpos = tbx.SelectionStart;
                 int seleccionado = tbx.SelectionLength;
-                bool atFinal = (curpos + 1 == tbx.TextLength);
+                bool atFinal = (curpos + 1 >= tbx.TextLength);
 
                 tbx.Text = text;
                 if ((atFinal && ps == CursorPositions.KeepOrGotoEnd) || ps == CursorPositions.GotoEnd)
@@ -213,7 +213,7 @@ namespace DaisyToMp3
         /// <returns></returns>
         public static string GetValidFileName(string file)
         {
-            return GetValidFileName(file, null);
+            return GetValidFileName(file, "");
         }
         /// <summary>
         /// Devuelve un nombre de fichero válido con un máximo de 255 caracteres.
