@@ -888,6 +888,7 @@ namespace DaisyToMp3
                     doc.LoadXml(texto);
                 } catch (Exception) {
                     MessageBox.Show(string.Format(L("msgErrorProcesarDaisy"), ex.Message), this.L("general", "msgError"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return null;
                 }
             }
             return doc;
