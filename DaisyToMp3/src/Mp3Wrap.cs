@@ -68,14 +68,14 @@ namespace DaisyToMp3
 
         /// <summary>
         /// Thread entry point. It unpacks the four-element array built by the asynchronous
-        /// WrapFiles, in the order input, output, working directory, result.
+        /// WrapFiles, in the order output, inputs, working directory, result.
         /// </summary>
         private void AsyncWrap(object prms)
         {
             object[] args = (object[])prms;
             AsyncWrap((string)args[0], (string)args[1], (string)args[2], (Mp3WrapAsyncResult) args[3]);
         }
-        private void AsyncWrap(string inputfile, string outputfiles, string workingDirectory, Mp3WrapAsyncResult rs)
+        private void AsyncWrap(string outputfile, string inputfiles, string workingDirectory, Mp3WrapAsyncResult rs)
         {
 
             Exception wrap_error = null;
@@ -90,10 +90,10 @@ namespace DaisyToMp3
             wrap_info.RedirectStandardError = true;
             wrap_info.RedirectStandardOutput = true;
             wrap_info.UseShellExecute = false;
-            // Only the first argument is quoted. outputfiles is passed as is, so the caller must
+            // Only the output file is quoted. inputfiles is passed as is, so the caller must
             // quote names that contain spaces. A first argument containing "_MP3WRAP" gets the -a
             // flag in front.
-            wrap_info.Arguments = (inputfile.Contains("_MP3WRAP") ? " -a " : "") + "\"" + inputfile + "\" " + outputfiles;
+            wrap_info.Arguments = (outputfile.Contains("_MP3WRAP") ? " -a " : "") + "\"" + outputfile + "\" " + inputfiles;
             wrap_info.CreateNoWindow = true;
             wrap_proc.EnableRaisingEvents = true;
             wrap_proc.OutputDataReceived += new DataReceivedEventHandler(p_OutputDataReceived);
@@ -190,15 +190,15 @@ namespace DaisyToMp3
         /// until the tool exits. The worker completes the returned result through SetAsCompleted,
         /// with c passed to its constructor.
         /// </summary>
-        public Mp3WrapAsyncResult WrapFiles(string input_file, string output_file, string workingDirectory, int totalFicheros, AsyncCallback c)
+        public Mp3WrapAsyncResult WrapFiles(string output_file, string input_files, string workingDirectory, int totalFicheros, AsyncCallback c)
         {
             this._totalFicheros = totalFicheros;
             this.Completed = false;
             Mp3WrapAsyncResult rs = new Mp3WrapAsyncResult(c, new object());
             Thread t = new Thread(this.AsyncWrap);
 			object[] args = new object[4];
-			args[0] = input_file;
-			args[1] = output_file;
+			args[0] = output_file;
+			args[1] = input_files;
 			args[2] = workingDirectory;
 			args[3] = rs;
             t.Start(args);
@@ -208,11 +208,11 @@ namespace DaisyToMp3
         /// <summary>
         /// Blocks until the tool exits and throws if it returned a positive exit code.
         /// </summary>
-        public void WrapFiles(string input_file, string output_file, string workingDirectory, int totalFicheros)
+        public void WrapFiles(string output_file, string input_files, string workingDirectory, int totalFicheros)
         {
            
             this._totalFicheros = totalFicheros;
-            this.AsyncWrap(input_file, output_file,workingDirectory, null); 
+            this.AsyncWrap(output_file, input_files,workingDirectory, null); 
 
         }
         /// <summary>
