@@ -201,8 +201,8 @@ namespace DaisyToMp3
             FfmpegAsyncResult rs = new FfmpegAsyncResult(c, new Object());
             // Each asynchronous call starts its own thread; the returned result is the caller's
             // handle to completion and errors.
-            Thread _t = new Thread(new ParameterizedThreadStart(AsyncConvert));
-            _t.Start(new Object[] { input_file, output_file, rs });
+            Thread t = new Thread(new ParameterizedThreadStart(AsyncConvert));
+            t.Start(new Object[] { input_file, output_file, rs });
             return rs;
         }
 

@@ -14,9 +14,9 @@ namespace DaisyToMp3
     {
         public static bool ConvertMp4ChaptersToQuickTimes(string mp4_file, out string errors)
         {
-            string str = Path.Combine(Application.StartupPath, @"External\mp4chaps.exe");
+            string exe = Path.Combine(Application.StartupPath, @"External\mp4chaps.exe");
             string arguments = "-c -Q \"" + mp4_file + "\"";
-            string str3 = null;
+            string standardOutput = null;
             string standardError = null;
             // The MP4 file is checked before the tool, so when both are missing the file message
             // is returned.
@@ -25,14 +25,14 @@ namespace DaisyToMp3
                 errors = "No existe el fichero para el que convertir los capítulos.";
                 return false;
             }
-            if (!File.Exists(str))
+            if (!File.Exists(exe))
             {
                 errors = "No existe el ejecutable mp4chaps.exe.";
                 return false;
             }
             Process process = new Process();
             ProcessStartInfo startInfo = process.StartInfo;
-            startInfo.FileName = str;
+            startInfo.FileName = exe;
             startInfo.Arguments = arguments;
             startInfo.CreateNoWindow = true;
             startInfo.RedirectStandardError = true;
@@ -46,13 +46,13 @@ namespace DaisyToMp3
             System.Threading.Tasks.Task<string> leeErrores = process.StandardError.ReadToEndAsync();
             if (process.StandardOutput != null)
             {
-                str3 = process.StandardOutput.ReadToEnd();
+                standardOutput = process.StandardOutput.ReadToEnd();
             }
             process.WaitForExit();
             standardError = leeErrores.Result;
             if (process.ExitCode != 0 && string.IsNullOrEmpty(standardError)) standardError = "mp4chaps.exe terminó con el código " + process.ExitCode + ".";
             process.Close();
-            if (!string.IsNullOrEmpty(str3)) MessageBox.Show(str3);
+            if (!string.IsNullOrEmpty(standardOutput)) MessageBox.Show(standardOutput);
 
             if (!string.IsNullOrEmpty(standardError))
             {
