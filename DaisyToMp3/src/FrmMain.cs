@@ -45,8 +45,7 @@ namespace DaisyToMp3
         }
 
         private void FrmMain_Load(object sender, EventArgs e) {
-            bool crecordarDonacion = false;
-            string soundFile = Path.Combine(Application.StartupPath, "pasar_pagina.ogg");
+            bool noRecordarDonacion = false;
             this.TxtInfo.Enabled = false;
             Config.LoadConfiguration();
             string lan = Config.Idioma;
@@ -93,13 +92,13 @@ namespace DaisyToMp3
                 if (r1 == DialogResult.No) {
                     DialogResult r2 = System.Windows.Forms.MessageBox.Show(L("msgRecordarDonacion"), L("general", "msgPregunta"), System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning);
                     if (r2 == DialogResult.No) {
-                        crecordarDonacion = true;
+                        noRecordarDonacion = true;
                     }
                 } else {
                     this.MnuHerramientasDonar_Click(this, new EventArgs());
-                    crecordarDonacion = true;
+                    noRecordarDonacion = true;
                 }
-                Config.RecordarDonacion = !crecordarDonacion;
+                Config.RecordarDonacion = !noRecordarDonacion;
             }
             this.AjustaIdiomaInterfaz();
             if (Config.buscarActualizaciones) new System.Threading.Thread(new ParameterizedThreadStart(Updates.CheckUpdates)).Start(new object[] { false, this });
@@ -488,12 +487,10 @@ namespace DaisyToMp3
             index = zf.FindEntry(filename, true);
             if (index == -1) return null;
             ze = zf[index];
-            string buff;
             using (Stream zipstream = zf.GetInputStream(ze)) { //una entrada guardada sin comprimir no da un InflaterInputStream
                 byte[] data = new byte[ze.Size];
                 ReadWholeArray(zipstream, data);
-                buff = enc.GetString(data);
-                return buff;
+                return enc.GetString(data);
             }
         }
 
@@ -918,11 +915,11 @@ namespace DaisyToMp3
                         ts = new TimeSpan(DateTime.Now.Ticks - lastReported.Value.Ticks);
                         if (ts.TotalSeconds > 1) {
                             reproductor = true;
-                            lastReported = new DateTime?(DateTime.Now);
+                            lastReported = DateTime.Now;
                         }
                     } else {
                         reproductor = true;
-                        lastReported = new DateTime?(DateTime.Now);
+                        lastReported = DateTime.Now;
                     }
                     if (reproductor) Sounds.PlaySound(tick);
                 }
@@ -983,8 +980,7 @@ namespace DaisyToMp3
                                 if (datosConversion.DaisyType == Conversion.DaisyTypes.Folder) cap.Duracion = Utils.GetMp3Duration(Path.Combine(dc.Origen, cap.FicheroMp3));
                             } else {
                                 try {
-                                    float seg = Utils.GetMp3Duration(Path.Combine(dc.Origen, cap.FicheroMp3));
-                                    cap.Duracion = seg;
+                                    cap.Duracion = Utils.GetMp3Duration(Path.Combine(dc.Origen, cap.FicheroMp3));
                                 } catch (Exception) {
                                     cap.Duracion = 0;
                                 }
@@ -1051,11 +1047,10 @@ namespace DaisyToMp3
                     ZipFile zf = new ZipFile(dc.Origen);
                     foreach (Capitulo cap in dc.Capitulos) {
                         string nombre;
-                        Capitulo c1 = cap;
-                        nombre = GetRutaEnCarpeta(c.Destino, c1.FicheroMp3);
-                        _bw.ReportProgress(totalActual, new object[] { string.Format(L("msgExtrayendoCapitulo"), c1.Nombre, c1.Num.ToString(), c.Libro.TotalCapitulos.ToString()) });
+                        nombre = GetRutaEnCarpeta(c.Destino, cap.FicheroMp3);
+                        _bw.ReportProgress(totalActual, new object[] { string.Format(L("msgExtrayendoCapitulo"), cap.Nombre, cap.Num.ToString(), c.Libro.TotalCapitulos.ToString()) });
                         byte[] buffer = new byte[1024]; //leeremos en bloques de 1kb, así sólo usaremos 1kb de memoria
-                        using (Stream zipstream = zf.GetInputStream(zf.FindEntry(dc.RutaEnZip + c1.FicheroMp3, true))) //guardado o comprimido
+                        using (Stream zipstream = zf.GetInputStream(zf.FindEntry(dc.RutaEnZip + cap.FicheroMp3, true))) //guardado o comprimido
                         using (FileStream fs = File.Create(nombre)) {
                             int len;
                             while (!_cancelado && (len = zipstream.Read(buffer, 0, buffer.Length)) > 0) {
@@ -1072,19 +1067,18 @@ namespace DaisyToMp3
                             }
                             throw new CancelException();
                         }
-                        c1.Duracion = Utils.GetMp3Duration(nombre);
+                        cap.Duracion = Utils.GetMp3Duration(nombre);
                         c.FicherosCopiados.Add(nombre);
                         if (_cancelado) {
                             throw new CancelException();
                         }
                         _bw.ReportProgress(totalActual, new object[] { L("msgExtraido") + Environment.NewLine });
-                        mp3s.Add("\"" + c1.FicheroMp3 + "\"");
-                        totalActual = (int)(fraccionTotal * c1.Num);
+                        mp3s.Add("\"" + cap.FicheroMp3 + "\"");
+                        totalActual = (int)(fraccionTotal * cap.Num);
                     }
                     zf.Close();
                 } else {
-                    foreach (Capitulo c2 in dc.Capitulos) {
-                        Capitulo cap = c2;
+                    foreach (Capitulo cap in dc.Capitulos) {
                         mp3s.Add("\"" + cap.FicheroMp3 + "\"");
                     }
                 }
