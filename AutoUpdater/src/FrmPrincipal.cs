@@ -152,7 +152,7 @@ namespace AutoUpdater
             this.Controls.Add(this.TxtUPdate);
             this.Name = "FrmPrincipal";
             this.Text = "AutoActualizador";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.FrmPrincipal_Load);
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.FrmPrincipal_FormClosed);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FrmPrincipal_FormClosing);
             this.ResumeLayout(false);
@@ -379,7 +379,7 @@ namespace AutoUpdater
                 wr.Method = "GET";
                 wr.Proxy = GetProxy();
                 WebResponse resp = wr.GetResponse();
-                this.tamano_descarga = GetLength((Int64)resp.ContentLength);
+                this.tamano_descarga = GetLength(resp.ContentLength);
                 resp.Close();
                 this.url_descarga = node.Attributes["url"].Value;
             }
@@ -780,7 +780,7 @@ namespace AutoUpdater
 
 
 #region EventFunctions
-        private void Form1_Load(object sender, EventArgs e)
+        private void FrmPrincipal_Load(object sender, EventArgs e)
         {
             BtnContinuar.AccessibleDescription = BtnContinuar.AccessibleName = L("");
             this.BtnContinuar.Text = L("msgBtnContinuar");
@@ -856,9 +856,9 @@ namespace AutoUpdater
             //Tendremos que Recuperar la posición del cursor porque al hacer cambios en el control la pierde
             int posicion_aux = TxtUPdate.SelectionStart;
 
-            System.TimeSpan cremallera = new TimeSpan(System.DateTime.Now.Ticks).Subtract(intervalo_descarga);
-            if (cremallera.Seconds > 0)
-                this.velocidad_actual = (e.BytesReceived - bytes_descarga) / cremallera.Seconds;
+            System.TimeSpan transcurrido = new TimeSpan(System.DateTime.Now.Ticks).Subtract(intervalo_descarga);
+            if (transcurrido.Seconds > 0)
+                this.velocidad_actual = (e.BytesReceived - bytes_descarga) / transcurrido.Seconds;
 
             if (velocidad_actual > 0)
             {
@@ -875,7 +875,7 @@ namespace AutoUpdater
                     this.tamano_descarga);
             }
 
-            if (cremallera.Seconds > 0)
+            if (transcurrido.Seconds > 0)
             {
                 intervalo_descarga = new TimeSpan(System.DateTime.Now.Ticks);
                 bytes_descarga = e.BytesReceived;
